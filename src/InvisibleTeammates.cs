@@ -10,6 +10,8 @@ using UnityEngine;
 using UnityEngine.InputSystem;
 using UnityEngine.InputSystem.Controls;
 
+[assembly: MelonInfo(typeof(InvisibleTeammates.InvisibleTeammatesMod), "Invisible Teammates", "1.1.0", null)]
+
 namespace InvisibleTeammates
 {
     /// <summary>
