@@ -447,10 +447,11 @@ namespace InvisibleTeammates
         private void OpenPanel()
         {
             _panelOpen = true;
-            SettingsPanel.IsOpen = true;
 
             InputManager input = GetInputManager();
+            // Read before IsOpen is set, while the IsCapturing prefix still lets the game answer.
             _captureBefore = input != null && input.IsCapturing();
+            SettingsPanel.IsOpen = true;
             if (input != null)
             {
                 // Tells the game we are not capturing input for gameplay.
