@@ -45,7 +45,7 @@ namespace InvisibleTeammates.Tests
             UnityEngine.Object.Destroy(_input.gameObject);
             foreach (KeyValuePair<int, ProtoActor> kvp in _actorMap)
             {
-                UnityEngine.Object.Destroy(kvp.Value);
+                UnityEngine.Object.Destroy(kvp.Value.gameObject);
             }
 
             EngineHost.RunFrame(0f);
