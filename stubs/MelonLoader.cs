@@ -70,12 +70,12 @@ namespace MelonLoader
     /// </summary>
     public sealed class MelonHost
     {
+        private readonly MelonMod _mod;
+
         private MelonHost(MelonMod mod)
         {
-            Mod = mod;
+            _mod = mod;
         }
-
-        public MelonMod Mod { get; }
 
         public static MelonHost Load(Assembly assembly)
         {
@@ -93,13 +93,13 @@ namespace MelonLoader
 
         public void Frame(float deltaTime)
         {
-            Mod.OnUpdate();
+            _mod.OnUpdate();
             EngineHost.RunFrame(deltaTime);
         }
 
         public void Unload()
         {
-            Mod.OnDeinitializeMelon();
+            _mod.OnDeinitializeMelon();
         }
     }
 
