@@ -148,8 +148,8 @@ namespace InvisibleTeammates
 
         private void Tick()
         {
-            GameMainBase hub = Hub.Main;
-            if (hub == null)
+            GameMainBase main = Hub.Main;
+            if (main == null)
             {
                 // With no main game object, every hide is undone, so nothing stays altered outside
                 // a session.
@@ -165,7 +165,7 @@ namespace InvisibleTeammates
 
             // Optional: dungeon only. Electric cart and maintenance stay vanilla.
             if (enabled && ModPreferences.HideOnlyInDungeon.Value &&
-                !(hub is GamePlayScene))
+                !(main is GamePlayScene))
             {
                 hideTeammates = false;
                 hideMimics = false;
@@ -186,7 +186,7 @@ namespace InvisibleTeammates
             // below.
             HashSet<int> seen = new HashSet<int>();
 
-            foreach (KeyValuePair<int, ProtoActor> kvp in hub.GetProtoActorMap())
+            foreach (KeyValuePair<int, ProtoActor> kvp in main.GetProtoActorMap())
             {
                 ProtoActor actor = kvp.Value;
                 if (actor == null)
@@ -248,7 +248,7 @@ namespace InvisibleTeammates
                 RestoreHider(_staleHiderIds[i]);
             }
 
-            UpdateFootsteps(hub, enabled, hideMimics);
+            UpdateFootsteps(main, enabled, hideMimics);
         }
 
         private void UpdateFootsteps(GameMainBase main, bool enabled, bool hideMimics)
